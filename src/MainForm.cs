@@ -1,0 +1,8 @@
+using System.Windows.Forms;
+
+namespace PcDiagnose
+{
+    sealed partial class MainForm
+    {
+    }
+}
