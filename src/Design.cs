@@ -75,20 +75,24 @@ namespace PcDiagnose
         public static void Anzeigen(RichTextBox feld, string text)
         {
             feld.SuspendLayout();
-            feld.Clear();
+            text = text.Replace("\r\n", "\n");
+            feld.Text = text;
             // Not disposed: the text box keeps using the font for the bold lines.
             Font fett = new Font(feld.Font, FontStyle.Bold);
-            foreach (string zeile in text.Replace("\r\n", "\n").Split('\n'))
+            int anfang = 0;
+            foreach (string zeile in text.Split('\n'))
             {
                 string z = zeile.Trim();
                 Color farbe = z.StartsWith("[OK]") ? Gruen : z.StartsWith("[ACHTUNG]") ? Gelb
                     : z.StartsWith("[PROBLEM]") ? Rot : z.StartsWith("[HINWEIS]") ? Akzent : Text;
                 bool kopf = z.StartsWith("===") || (z.Length > 0 && z == z.ToUpperInvariant() && z.ToLowerInvariant() != z);
-                feld.SelectionStart = feld.TextLength;
-                feld.SelectionLength = 0;
-                feld.SelectionColor = farbe;
-                feld.SelectionFont = kopf ? fett : feld.Font;
-                feld.AppendText(zeile + "\n");
+                if (zeile.Length > 0 && (farbe != Text || kopf))
+                {
+                    feld.Select(anfang, zeile.Length);
+                    feld.SelectionColor = farbe;
+                    if (kopf) feld.SelectionFont = fett;
+                }
+                anfang += zeile.Length + 1;
             }
             feld.SelectionStart = 0;
             feld.ResumeLayout();
@@ -149,10 +153,10 @@ namespace PcDiagnose
             g.Clear(f(hervorgehoben ? Design.Mischen(Design.Karte, farbe, 0.3) : Design.Karte));
             using (var balken = new SolidBrush(f(farbe))) g.FillRectangle(balken, 0, 0, Width, 4);
             using (Font sf = new Font("Segoe MDL2 Assets", 20f)) TextRenderer.DrawText(g, symbol, sf, new Point(14, 16), f(farbe));
-            using (Font tf = Design.Schrift(12f, true))
-                TextRenderer.DrawText(g, titel, tf, new Rectangle(14, 54, Width - 24, 24), f(Design.Text), TextFormatFlags.EndEllipsis);
+            using (Font tf = Design.Schrift(11f, true))
+                TextRenderer.DrawText(g, titel, tf, new Rectangle(14, 54, Width - 24, 24), f(Design.Text), TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
             using (Font uf = Design.Schrift(9f))
-                TextRenderer.DrawText(g, untertitel, uf, new Rectangle(14, 80, Width - 24, Height - 84), f(Design.TextLeise), TextFormatFlags.WordBreak);
+                TextRenderer.DrawText(g, untertitel, uf, new Rectangle(14, 80, Width - 24, Height - 84), f(Design.TextLeise), TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix);
         }
     }
 
