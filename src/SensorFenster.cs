@@ -176,6 +176,8 @@ namespace PcDiagnose
                 string text;
                 try { text = SystemInfo.Erstellen(); }
                 catch (Exception ex) { text = "Die Übersicht konnte nicht erstellt werden: " + ex.Message; }
+                // Like Messen: Aufrufen drops the result while the window has no handle yet.
+                while (!IsHandleCreated && !ende.WaitOne(100)) { }
                 Aufrufen(new Action(delegate { systemText = text; Design.Anzeigen(uebersicht, text); }));
             });
 

@@ -69,7 +69,7 @@ namespace PcDiagnose.Tests
             var f = new SensorFenster(ordner);
             f.Show();
             DataGridView gitter = Hilfe.Alle<DataGridView>(f).Single();
-            Assert.True(Hilfe.Warten(() => Zeile(gitter, "CPU Total") != null && Zeile(gitter, "Total Activity") != null));
+            Assert.True(Hilfe.Warten(() => Zeile(gitter, "CPU Total") != null && Zeile(gitter, "Total Activity") != null), "Zeilen");
             Assert.NotEqual("-", Zeile(gitter, "Memory Available")[0]);
             Assert.Contains(Hilfe.Alle<Label>(f), l => l.Text.Contains("Sensoren, jede Sekunde neu gelesen."));
 
@@ -84,19 +84,19 @@ namespace PcDiagnose.Tests
             // Last erzeugen, bis Minimum und Maximum auseinander liegen, dann zurücksetzen
             var last = new Thread(() => { var uhr = Stopwatch.StartNew(); while (uhr.ElapsedMilliseconds < 2500) { } });
             last.Start();
-            Assert.True(Hilfe.Warten(() => Zeile(gitter, "CPU Total")[1] != Zeile(gitter, "CPU Total")[3]));
+            Assert.True(Hilfe.Warten(() => Zeile(gitter, "CPU Total")[1] != Zeile(gitter, "CPU Total")[3]), "Last");
             last.Join();
             Hilfe.Knopf(f, "Min/Max zurücksetzen").PerformClick();
             // die nächste Messung ist dann zugleich Minimum und Maximum
-            Assert.True(Hilfe.Warten(() => { string[] z = Zeile(gitter, "CPU Total"); return z[0] == z[1] && z[1] == z[3]; }, 3));
+            Assert.True(Hilfe.Warten(() => { string[] z = Zeile(gitter, "CPU Total"); return z[0] == z[1] && z[1] == z[3]; }, 3), "Zurücksetzen: " + string.Join("|", Zeile(gitter, "CPU Total")));
 
             // System-Übersicht
             var umschalter = Hilfe.Alle<Umschalter>(f).Single();
             umschalter.GetType().GetMethod("OnMouseClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
                 .Invoke(umschalter, new object[] { new MouseEventArgs(MouseButtons.Left, 1, umschalter.Width - 10, 10, 0) });
             RichTextBox uebersicht = Hilfe.Alle<RichTextBox>(f).Single();
-            Assert.True(uebersicht.Visible && !gitter.Visible);
-            Assert.True(Hilfe.Warten(() => uebersicht.Text.Contains("PROZESSOR")));
+            Assert.True(uebersicht.Visible && !gitter.Visible, "Umschalten");
+            Assert.True(Hilfe.Warten(() => uebersicht.Text.Contains("PROZESSOR")), "Übersicht");
 
             // Bericht speichern (notepad.exe gibt ihn aus)
             Hilfe.Knopf(f, "Bericht speichern").PerformClick();
