@@ -9,18 +9,9 @@ namespace PcDiagnose.Tests
     /// <summary>Spiel aufzeichnen: Rekorder mit dem PresentMon-Stellvertreter, dann die Auswertung.</summary>
     public class AufzeichnungTests
     {
-        static string Status(Form f) { return Hilfe.Alle<StatusZeile>(f).Single().Text; }
-
-        static bool PresentMonLaeuft()
-        {
-            return Directory.GetDirectories("/proc").Any(d => { try { return File.ReadAllText(d + "/cmdline").Contains("PresentMon.exe"); } catch (Exception) { return false; } });
-        }
-
         static HauptFenster Starten()
         {
-            var f = new HauptFenster();
-            foreach (string d in Directory.GetDirectories(FensterTests.ErgebnisOrdner)) Directory.Delete(d, true);
-            f.Show();
+            HauptFenster f = Hilfe.Hauptfenster();
             Hilfe.Klicken(Hilfe.Kachel(f, "Spiel aufzeichnen"));
             Assert.Equal("Aufzeichnung beenden", Hilfe.Kachel(f, "Aufzeichnung beenden").Titel);
             return f;
@@ -34,22 +25,22 @@ namespace PcDiagnose.Tests
             Hilfe.Schreiben(pc, "bilder.txt", Enumerable.Repeat("10", 700).Concat(Enumerable.Repeat("50", 60)).Concat(Enumerable.Repeat("10", 1000)).ToArray());
             using (HauptFenster f = Starten())
             {
-                Assert.True(Hilfe.Warten(() => Status(f).StartsWith("Aufzeichnung läuft.  Bildrate: 100"), 10), Status(f));
+                Assert.True(Hilfe.Warten(() => Hilfe.Status(f).StartsWith("Aufzeichnung läuft.  Bildrate: 100"), 10), Hilfe.Status(f));
                 // Sensoren und Aufzeichnung schließen sich aus
                 Hilfe.Klicken(Hilfe.Kachel(f, "Sensoren & System"));
-                Assert.Equal("Während der Aufzeichnung nicht möglich. Die Werte werden ja gerade aufgezeichnet.", Status(f));
+                Assert.Equal("Während der Aufzeichnung nicht möglich. Die Werte werden ja gerade aufgezeichnet.", Hilfe.Status(f));
                 Assert.False(Application.OpenForms.OfType<SensorFenster>().Any());
 
-                Hilfe.Warten(() => Status(f).StartsWith("Fehler"), 15);
-                Assert.StartsWith("Aufzeichnung läuft.", Status(f));
+                Hilfe.Warten(() => Hilfe.Status(f).StartsWith("Fehler"), 15);
+                Assert.StartsWith("Aufzeichnung läuft.", Hilfe.Status(f));
                 Hilfe.Klicken(Hilfe.Kachel(f, "Aufzeichnung beenden"));
-                Assert.True(Hilfe.Warten(() => Status(f) == "Fertig. Gespeichert im Ordner der Sitzung.", 30), Status(f));
+                Assert.True(Hilfe.Warten(() => Hilfe.Status(f) == "Fertig. Gespeichert im Ordner der Sitzung.", 30), Hilfe.Status(f));
                 string text = Hilfe.Alle<RichTextBox>(f).Single().Text;
                 Assert.Contains("Übliche Bildrate: 100 Bilder pro Sekunde. Einbrüche: 1", text);
                 Assert.Matches(@"Um \d\d:\d\d:\d\d Uhr nur noch 2\d Bilder pro Sekunde:", text);
                 Assert.Equal("Spiel aufzeichnen", Hilfe.Alle<Kachel>(f)[1].Titel);
             }
-            Assert.False(PresentMonLaeuft());
+            Assert.False(Hilfe.ProzessLaeuft("PresentMon.exe"));
             string ordner = Path.GetDirectoryName(Directory.GetFiles(FensterTests.ErgebnisOrdner, "messung.csv", SearchOption.AllDirectories).Single());
             Assert.Single(Directory.GetFiles(ordner, "analyse_*.txt"));
             string[] messung = File.ReadAllLines(Path.Combine(ordner, "messung.csv"));
@@ -64,10 +55,10 @@ namespace PcDiagnose.Tests
         {
             Hilfe.NeuerPc();   // ohne bilder.txt liefert PresentMon keine Bilder
             HauptFenster f = Starten();
-            Assert.True(Hilfe.Warten(PresentMonLaeuft, 5));
+            Assert.True(Hilfe.Warten(() => Hilfe.ProzessLaeuft("PresentMon.exe"), 5));
             Hilfe.Warten(() => false, 3);
             f.Close();
-            Assert.False(PresentMonLaeuft());
+            Assert.False(Hilfe.ProzessLaeuft("PresentMon.exe"));
             string datei = Directory.GetFiles(FensterTests.ErgebnisOrdner, "messung.csv", SearchOption.AllDirectories).Single();
             long laenge = new FileInfo(datei).Length;
             Hilfe.Warten(() => false, 1.5);

@@ -95,5 +95,22 @@ namespace PcDiagnose.Tests
         public static Kachel Kachel(Form f, string titel) { return Alle<Kachel>(f).Single(k => k.Titel == titel); }
 
         public static Button Knopf(Form f, string text) { return Alle<Button>(f).Single(b => b.Text == text); }
+
+        public static string Status(Form f) { return Alle<StatusZeile>(f).Single().Text; }
+
+        /// <summary>Ein Hauptfenster mit leerem Ergebnisordner: die Läufe einer Minute teilen sich sonst einen Ordner.</summary>
+        public static HauptFenster Hauptfenster()
+        {
+            var f = new HauptFenster();
+            foreach (string d in Directory.GetDirectories(FensterTests.ErgebnisOrdner)) Directory.Delete(d, true);
+            f.Show();
+            return f;
+        }
+
+        /// <summary>Ob ein Prozess läuft, in dessen Befehlszeile der Text steht.</summary>
+        public static bool ProzessLaeuft(string text)
+        {
+            return Directory.GetDirectories("/proc").Any(d => { try { return File.ReadAllText(d + "/cmdline").Contains(text); } catch (Exception) { return false; } });
+        }
     }
 }

@@ -13,17 +13,6 @@ namespace PcDiagnose.Tests
     /// </summary>
     public class SkriptTests
     {
-        static HauptFenster Oeffnen()
-        {
-            var f = new HauptFenster();
-            // frische Ergebnisse: die Läufe einer Minute teilen sich sonst einen Ordner
-            foreach (string d in Directory.GetDirectories(FensterTests.ErgebnisOrdner)) Directory.Delete(d, true);
-            f.Show();
-            return f;
-        }
-
-        static string Status(Form f) { return Hilfe.Alle<StatusZeile>(f).Single().Text; }
-
         static string Ausgabe(Form f) { return Hilfe.Alle<RichTextBox>(f).Single().Text; }
 
         static string[] Ergebnisse(string muster) { return Directory.GetFiles(FensterTests.ErgebnisOrdner, muster, SearchOption.AllDirectories); }
@@ -33,28 +22,22 @@ namespace PcDiagnose.Tests
         {
             string pc = Hilfe.NeuerPc();
             Hilfe.Schreiben(pc, "Win32_LogicalDisk.csv", "DeviceID;DriveType;Size;FreeSpace", "C:;3;1000000000000;50000000000");
-            using (HauptFenster f = Oeffnen())
+            using (HauptFenster f = Hilfe.Hauptfenster())
             {
                 Hilfe.Klicken(Hilfe.Kachel(f, "Komplett-Check"));
-                Assert.True(Hilfe.Warten(() => Status(f) == "Fertig.", 30), Status(f));
+                Assert.True(Hilfe.Warten(() => Hilfe.Status(f) == "Fertig.", 30), Hilfe.Status(f));
                 Assert.Contains("[PROBLEM] Laufwerk C: hat 5 % frei", Ausgabe(f));
                 Assert.Contains("[OK]      Keine Abstürze und keine unerwarteten Abschaltungen.", Ausgabe(f));
             }
-        }
-
-        /// <summary>Ob ein Prozess mit check.ps1 in der Befehlszeile läuft.</summary>
-        static bool CheckProzess()
-        {
-            return Directory.GetDirectories("/proc").Any(d => { try { return File.ReadAllText(d + "/cmdline").Contains("check.ps1"); } catch (Exception) { return false; } });
         }
 
         /// <summary>Startet den Check und wartet, bis das Skript läuft.</summary>
         static HauptFenster CheckLaeuft()
         {
             Hilfe.NeuerPc();
-            HauptFenster f = Oeffnen();
+            HauptFenster f = Hilfe.Hauptfenster();
             Hilfe.Klicken(Hilfe.Kachel(f, "Komplett-Check"));
-            Assert.True(Hilfe.Warten(CheckProzess, 10), "Das Skript startet nicht: " + Status(f));
+            Assert.True(Hilfe.Warten(() => Hilfe.ProzessLaeuft("check.ps1"), 10), "Das Skript startet nicht: " + Hilfe.Status(f));
             return f;
         }
 
@@ -64,11 +47,11 @@ namespace PcDiagnose.Tests
             using (HauptFenster f = CheckLaeuft())
             {
                 Hilfe.Knopf(f, "Prüfung abbrechen").PerformClick();
-                Assert.True(Hilfe.Warten(() => Status(f) == "Abgebrochen.", 10), Status(f));
+                Assert.True(Hilfe.Warten(() => Hilfe.Status(f) == "Abgebrochen.", 10), Hilfe.Status(f));
                 Hilfe.Warten(() => false, 3);
                 Assert.StartsWith("SO FUNKTIONIERT ES", Ausgabe(f));
             }
-            Assert.False(CheckProzess());
+            Assert.False(Hilfe.ProzessLaeuft("check.ps1"));
             Assert.Empty(Ergebnisse("ergebnis.txt"));
         }
 
@@ -79,7 +62,7 @@ namespace PcDiagnose.Tests
             f.Close();
             Assert.True(f.IsDisposed);
             Hilfe.Warten(() => false, 3);
-            Assert.False(CheckProzess());
+            Assert.False(Hilfe.ProzessLaeuft("check.ps1"));
             Assert.Empty(Ergebnisse("ergebnis.txt"));
         }
 
@@ -91,10 +74,10 @@ namespace PcDiagnose.Tests
             Hilfe.Ereignisse(pc,
                 Hilfe.Ereignis("System", "Microsoft-Windows-Kernel-Power", 41, 1, zeit, "278|0|0|0|0"),
                 Hilfe.Ereignis("System", "Microsoft-Windows-WER-SystemErrorReporting", 1001, 2, zeit.AddMinutes(1), "0x00000116 (0x1, 0x2)|dump|x"));
-            using (HauptFenster f = Oeffnen())
+            using (HauptFenster f = Hilfe.Hauptfenster())
             {
                 Hilfe.Klicken(Hilfe.Kachel(f, "Abstürze im Detail"));
-                Assert.True(Hilfe.Warten(() => Status(f).StartsWith("Fertig. Gespeichert in: "), 30), Status(f));
+                Assert.True(Hilfe.Warten(() => Hilfe.Status(f).StartsWith("Fertig. Gespeichert in: "), 30), Hilfe.Status(f));
                 string text = Ausgabe(f);
                 Assert.Contains("[PROBLEM] Wahrscheinlich der Grafiktreiber", text);
                 Assert.Contains(zeit.ToString("dd.MM. HH:mm:ss") + "  Der PC ging unerwartet aus und startete neu.", text);
@@ -105,7 +88,7 @@ namespace PcDiagnose.Tests
                 // ein PC ohne Abstürze
                 Hilfe.Ereignisse(pc);
                 Hilfe.Klicken(Hilfe.Kachel(f, "Abstürze im Detail"));
-                Assert.True(Hilfe.Warten(() => Ausgabe(f).Contains("[OK]      Keine Abstürze, Bluescreens oder Hardware-Fehler gefunden."), 30), Status(f));
+                Assert.True(Hilfe.Warten(() => Ausgabe(f).Contains("[OK]      Keine Abstürze, Bluescreens oder Hardware-Fehler gefunden."), 30), Hilfe.Status(f));
                 Assert.Contains("[OK]      Keine Abstürze gefunden.", Ausgabe(f));
             }
         }
@@ -116,11 +99,11 @@ namespace PcDiagnose.Tests
             string pc = Hilfe.NeuerPc();
             Hilfe.Schreiben(pc, "Win32_PnPEntity.csv", "Name;ConfigManagerErrorCode", "Maus;0", "Kartenleser;28");
             Hilfe.Schreiben(pc, "updates.csv", "UpdateID;Title;Type;IsInstalled", "id-1;Treiber Eins;Driver;0", "id-2;Treiber Zwei;Driver;0", "id-3;Programm;Software;0");
-            using (HauptFenster f = Oeffnen())
+            using (HauptFenster f = Hilfe.Hauptfenster())
             {
                 Button installieren = Hilfe.Knopf(f, "Treiber installieren");
                 Hilfe.Klicken(Hilfe.Kachel(f, "Treiber prüfen"));
-                Assert.True(Hilfe.Warten(() => installieren.Visible, 30), Status(f));
+                Assert.True(Hilfe.Warten(() => installieren.Visible, 30), Hilfe.Status(f));
                 Assert.Contains("[PROBLEM] Kartenleser: kein Treiber installiert.", Ausgabe(f));
                 Assert.Contains("Neu: Treiber Eins", Ausgabe(f));
                 Assert.Contains("Neu: Treiber Zwei", Ausgabe(f));
@@ -138,13 +121,13 @@ namespace PcDiagnose.Tests
                 installieren.PerformClick();
                 f.Close();
                 Assert.False(f.IsDisposed, "Während der Installation muss das Fenster offen bleiben.");
-                Assert.True(Hilfe.Warten(() => Status(f) == "Fertig.", 30), Status(f));
+                Assert.True(Hilfe.Warten(() => Hilfe.Status(f) == "Fertig.", 30), Hilfe.Status(f));
                 Assert.Contains("[OK]      Installiert: Treiber Eins", Ausgabe(f));
                 Assert.Contains("[OK]      Installiert: Treiber Zwei", Ausgabe(f));
                 Assert.Contains("vor der Treiber-Installation", File.ReadAllText(Path.Combine(pc, "wiederherstellungspunkte.txt")));
 
                 Hilfe.Klicken(Hilfe.Kachel(f, "Treiber prüfen"));
-                Assert.True(Hilfe.Warten(() => Ausgabe(f).Contains("[OK]      Windows Update bietet keine neuen Treiber an."), 30), Status(f));
+                Assert.True(Hilfe.Warten(() => Ausgabe(f).Contains("[OK]      Windows Update bietet keine neuen Treiber an."), 30), Hilfe.Status(f));
                 Assert.False(installieren.Visible);
             }
         }
