@@ -2,7 +2,7 @@
 # absturzartige Ereignis der letzten 30 Tage (Kernel-Power 41, BugCheck 1001, EventLog 6008,
 # Display 4101, WHEA-Logger) mit Zeit, Quelle, ID und seinen Werten (der Stoppcode bei 1001 und
 # Kernel-Power 41) und die Speicherabbilder in $env:SystemRoot\Minidump. Die Ereignisse bleiben
-# als ereignisse_absturz.csv für auswertung.ps1 liegen.
+# als ereignisse_absturz.csv für auswertung.ps1 liegen, außer das Protokoll ließ sich nicht lesen.
 param([Parameter(Mandatory = $true)][string]$Ordner)
 
 $zeilen = New-Object System.Collections.Generic.List[string]
@@ -21,6 +21,7 @@ function Stoppcode($Ereignis) {
 
 Zeile ('=== ABSTURZ-EREIGNISSE DER LETZTEN 30 TAGE (Stand ' + (Get-Date -Format 'dd.MM.yyyy HH:mm') + ') ===')
 $ereignisse = @()
+$gelesen = $true
 try {
     $ereignisse = @(Get-WinEvent -FilterHashtable @{ LogName = 'System'; StartTime = (Get-Date).AddDays(-30) } -ErrorAction Stop | Where-Object {
         ($_.Id -eq 41 -and $_.ProviderName -like '*Kernel-Power') -or
@@ -30,9 +31,9 @@ try {
         ($_.ProviderName -like '*WHEA-Logger') })
 }
 catch {
-    if ($_.FullyQualifiedErrorId -notlike 'NoMatchingEventsFound*') { Zeile '[HINWEIS] Das Systemprotokoll konnte nicht gelesen werden.' }
+    if ($_.FullyQualifiedErrorId -notlike 'NoMatchingEventsFound*') { Zeile '[HINWEIS] Das Systemprotokoll konnte nicht gelesen werden.'; $gelesen = $false }
 }
-if ($ereignisse.Count -eq 0) { Zeile '[OK]      Keine Absturz-Ereignisse gefunden.' }
+if ($gelesen -and $ereignisse.Count -eq 0) { Zeile '[OK]      Keine Absturz-Ereignisse gefunden.' }
 $tabelle = foreach ($e in $ereignisse) {
     $code = Stoppcode $e
     $werte = ($e.Properties | ForEach-Object { "$($_.Value)" }) -join ', '
@@ -42,7 +43,7 @@ $tabelle = foreach ($e in $ereignisse) {
 }
 $csv = Join-Path $Ordner 'ereignisse_absturz.csv'
 if ($tabelle) { @($tabelle) | Export-Csv -LiteralPath $csv -Delimiter ';' -NoTypeInformation -Encoding UTF8 }
-else { Set-Content -LiteralPath $csv -Value '"Zeit";"Quelle";"Id";"Stoppcode"' -Encoding UTF8 }
+elseif ($gelesen) { Set-Content -LiteralPath $csv -Value '"Zeit";"Quelle";"Id";"Stoppcode"' -Encoding UTF8 }
 
 Zeile ''
 $dumps = Join-Path "$env:SystemRoot" 'Minidump'

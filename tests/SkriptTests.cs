@@ -132,13 +132,13 @@ namespace PcDiagnose.Tests
             }
         }
 
-        /// <summary>Ein Skript, aufgerufen wie von HauptFenster; gibt den Inhalt der Datei zurück.</summary>
+        /// <summary>Ein Skript, aufgerufen wie von HauptFenster; gibt den Inhalt der Datei (Muster) zurück.</summary>
         static string Skript(string name, string ordner, string datei)
         {
             var info = new ProcessStartInfo("powershell.exe", "-NoProfile -ExecutionPolicy Bypass -File \"" + Path.Combine(Hilfe.Programmordner, name) + "\" -Ordner \"" + ordner + "\"")
             { UseShellExecute = false };
             using (Process p = Process.Start(info)) Assert.True(p.WaitForExit(60000));
-            return File.ReadAllText(Path.Combine(ordner, datei));
+            return File.ReadAllText(Directory.GetFiles(ordner, datei).Single());
         }
 
         [Fact]
@@ -177,10 +177,19 @@ namespace PcDiagnose.Tests
         [InlineData("Microsoft-Windows-Kernel-Power;41;0|0|0", "[ACHTUNG] Der PC ging ohne Bluescreen aus")]
         [InlineData("Microsoft-Windows-WER-SystemErrorReporting;1001;0x000000ef (0x0)", "[HINWEIS] Keine eindeutige Ursache.")]
         [InlineData("", "[HINWEIS] Keine Ereignisliste gefunden")]
+        [InlineData("unlesbar", "[HINWEIS] Keine Ereignisliste gefunden")]
         public void Fazit_ordnet_Stoppcodes_den_Ursachen_zu(string ereignis, string erwartet)
         {
             string ordner = Hilfe.NeuerOrdner();
-            if (ereignis != "")
+            if (ereignis == "unlesbar")
+            {
+                // ein Systemprotokoll, das sich nicht lesen lässt: Hinweis, kein [OK] und keine Ereignisliste
+                Directory.CreateDirectory(Path.Combine(Hilfe.NeuerPc(), "ereignisse.csv"));
+                string bericht = Skript("diagnose.ps1", ordner, "bericht_*.txt");
+                Assert.Contains("[HINWEIS] Das Systemprotokoll konnte nicht gelesen werden.", bericht);
+                Assert.DoesNotContain("[OK]", bericht);
+            }
+            else if (ereignis != "")
             {
                 string[] e = ereignis.Split(';');
                 Hilfe.Ereignisse(Hilfe.NeuerPc(), Hilfe.Ereignis("System", e[0], int.Parse(e[1]), 2, DateTime.Now.AddHours(-1), e[2]));

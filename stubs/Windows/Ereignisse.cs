@@ -13,7 +13,7 @@ using System.Text.RegularExpressions;
 
 namespace System.Diagnostics.Eventing.Reader
 {
-    public enum PathType { LogName = 1, FilePath = 2 }
+    public enum PathType { LogName = 1 }
 
     public sealed class EventLogQuery
     {

@@ -84,7 +84,6 @@ function Neues-Update($zeile) {
         Identity     = [pscustomobject]@{ UpdateID = $zeile.UpdateID }
         Type         = $(if ($zeile.Type -eq 'Driver') { 2 } else { 1 })
         IsInstalled  = $zeile.IsInstalled -eq '1'
-        IsDownloaded = $false
         EulaAccepted = $true
     }
     $u | Add-Member ScriptMethod AcceptEula { $this.EulaAccepted = $true }
@@ -114,23 +113,23 @@ function Installieren($Updates) {
 }
 
 function Neue-Sitzung {
-    $sitzung = [pscustomobject]@{ ClientApplicationID = '' }
+    $sitzung = [pscustomobject]@{}
     $sitzung | Add-Member ScriptMethod CreateUpdateSearcher {
-        $s = [pscustomobject]@{ Online = $true }
+        $s = [pscustomobject]@{}
         $s | Add-Member ScriptMethod Search { param($Kriterien) Suchen $Kriterien }
         $s
     }
     $sitzung | Add-Member ScriptMethod CreateUpdateDownloader {
         $d = [pscustomobject]@{ Updates = $null }
-        $d | Add-Member ScriptMethod Download { foreach ($u in $this.Updates) { $u.IsDownloaded = $true }; [pscustomobject]@{ ResultCode = 2 } }
+        $d | Add-Member ScriptMethod Download { [pscustomobject]@{ ResultCode = 2 } }
         $d
     }
     $sitzung | Add-Member ScriptMethod CreateUpdateInstaller {
         $i = [pscustomobject]@{ Updates = $null }
         $i | Add-Member ScriptMethod Install {
             Installieren $this.Updates
-            $r = [pscustomobject]@{ ResultCode = 2; RebootRequired = $true }
-            $r | Add-Member ScriptMethod GetUpdateResult { param($Index) [pscustomobject]@{ ResultCode = 2; RebootRequired = $true } }
+            $r = [pscustomobject]@{ ResultCode = 2 }
+            $r | Add-Member ScriptMethod GetUpdateResult { param($Index) [pscustomobject]@{ ResultCode = 2 } }
             $r
         }
         $i
