@@ -464,6 +464,7 @@ namespace PcDiagnose
             catch (IOException) { }
 
             string[] zeilen = LeseGeteilt(neueste.FullName);
+            if (zeilen.Length == 0) { t.AppendLine("Die League-Datei enthält keine Messwerte."); return; }
             string[] kopf = zeilen[0].Split(',');
             // Columns are found by exact header name. Only time and ping are required; an absent
             // loss or frame-time column gives index -1, and Zahl then returns NaN.

@@ -395,11 +395,11 @@ namespace PcDiagnose
             info.CreateNoWindow = true;
             info.WorkingDirectory = Programmordner;
             Process p = Process.Start(info);
-            // Published before waiting so Abbrechen can kill this exact process; cleared in
-            // finally even if waiting throws.
+            // Published before waiting so Abbrechen can kill this exact process; cleared
+            // and disposed in finally even if waiting throws.
             laufend = p;
             try { p.WaitForExit(); }
-            finally { laufend = null; }
+            finally { laufend = null; p.Dispose(); }
         }
 
         private void Diagnose()

@@ -80,9 +80,9 @@ namespace PcDiagnose
             try
             {
                 // Sitzung in PresentMon beenden
-                Process.Start(new ProcessStartInfo(pm.StartInfo.FileName,
+                using (Process beenden = Process.Start(new ProcessStartInfo(pm.StartInfo.FileName,
                     "--terminate_existing_session --session_name " + PmSitzung)
-                { UseShellExecute = false, CreateNoWindow = true }).WaitForExit(5000);
+                { UseShellExecute = false, CreateNoWindow = true })) beenden.WaitForExit(5000);
                 // After the terminate call, PresentMon gets 3 s to exit on its own before it is
                 // killed. The catches cover a process that is already gone or a helper that cannot
                 // start.
@@ -90,6 +90,7 @@ namespace PcDiagnose
             }
             catch (InvalidOperationException) { }
             catch (System.ComponentModel.Win32Exception) { }
+            finally { pm.Dispose(); }
         }
 
         // PresentMon liefert die Bildzeiten je Prozess; fehlt es im Programmordner,
