@@ -50,7 +50,7 @@ namespace PcDiagnose
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
 
-            // Bildschirmfoto: --bild <Foto.png> <Logordner>
+            // Bildschirmfoto: --bild <haupt|system> <Foto.png>
             if (args.Length == 3 && args[0] == "--bild")
             {
                 Bildschirmfoto.Erstellen(args[1], args[2]);

@@ -64,7 +64,7 @@ namespace PcDiagnose
         static void Sammeln(IHardware h, IHardware eltern, List<SensorZeile> liste)
         {
             try { h.Update(); } catch (Exception) { return; }
-            if (h.HardwareType.ToString() == "Network" && !h.Sensors.Any(s => s.SensorType.ToString() == "Data" && s.Value.HasValue && s.Value.Value > 0.001f)) return; // Вирт. адаптеры без трафика скрыть
+            if (h.HardwareType.ToString() == "Network" && !h.Sensors.Any(s => s.SensorType.ToString() == "Data" && s.Value.HasValue && s.Value.Value > 0.001f)) return; // Virtuelle Adapter ohne Datenverkehr ausblenden
             string gruppe = Bereich(h.HardwareType) + ":  " + (eltern == null ? "" : eltern.Name + " / ") + h.Name;
             // Sorts by sensor type in the order set by Rang, then by the library's index within
             // each type.
@@ -77,7 +77,7 @@ namespace PcDiagnose
                 if (s.Value.HasValue && !float.IsNaN(s.Value.Value) && !float.IsInfinity(s.Value.Value))
                 {
                     eintrag.Wert = s.Value.Value;
-                    if (s.SensorType.ToString() == "Throughput") eintrag.Wert /= 1048576.0;    // Байт/с -> MB/с (бинарно)
+                    if (s.SensorType.ToString() == "Throughput") eintrag.Wert /= 1048576.0;    // Byte/s -> MB/s (binär)
                 }
                 liste.Add(eintrag);
             }
@@ -174,7 +174,7 @@ namespace PcDiagnose
         /// </summary>
         public static string Zahl(double v) { return double.IsNaN(v) ? "" : v.ToString("0.###", Inv); }
 
-        // Внутренний диагностический отчёт об обнаружении датчиков
+        // Interner Prüfbericht: welche Sensoren gefunden werden
         public static void TestBericht(string datei)
         {
             var text = new System.Text.StringBuilder();
