@@ -72,12 +72,12 @@ namespace PcDiagnose
             int id = r.Id;
             // Returns the event property at index i as text, or "?" when the record has fewer
             // properties, so the messages never index out of range.
-            Func<int, string> ziel = i => r.Properties.Count > i ? Convert.ToString(r.Properties[i].Value) : "?";
+            Func<int, string> eigenschaft = i => r.Properties.Count > i ? Convert.ToString(r.Properties[i].Value) : "?";
 
             string text = null;
             bool absturz = false;
-            if (quelle == "Application Error" && id == 1000) { text = "Programm abgestürzt: " + ziel(0) + " (Auslöser: " + ziel(3) + ")"; absturz = true; }
-            else if (quelle == "Application Hang" && id == 1002) { text = "Programm hat nicht mehr reagiert: " + ziel(0); absturz = true; }
+            if (quelle == "Application Error" && id == 1000) { text = "Programm abgestürzt: " + eigenschaft(0) + " (Auslöser: " + eigenschaft(3) + ")"; absturz = true; }
+            else if (quelle == "Application Hang" && id == 1002) { text = "Programm hat nicht mehr reagiert: " + eigenschaft(0); absturz = true; }
             else if (quelle == "Display" && id == 4101) text = "Der Grafiktreiber ist abgestürzt und wurde neu gestartet.";
             else if ((quelle == "nvlddmkm" || quelle == "amdkmdag" || quelle == "amdwddmg") && r.Level <= 2) text = "Der Grafiktreiber (" + quelle + ") meldete einen Fehler.";
             else if (quelle == "Microsoft-Windows-Kernel-Power" && id == 41) { text = "Der PC ging unerwartet aus und startete neu."; absturz = true; }
@@ -85,7 +85,7 @@ namespace PcDiagnose
             else if ((quelle == "disk" || quelle == "storahci" || quelle == "stornvme") && (id == 7 || id == 11 || id == 51 || id == 129 || id == 153)) text = "Eine Festplatte meldete ein Problem (Nr. " + id + ").";
             else if (quelle.EndsWith("Ntfs") && id == 55) text = "Fehler im Dateisystem.";
             else if (quelle.Contains("Resource-Exhaustion") && id == 2004) text = "Windows meldete: Arbeitsspeicher wird knapp.";
-            else if (quelle == "Service Control Manager" && (id == 7031 || id == 7034)) text = "Ein Windows-Dienst ist abgestürzt: " + ziel(0);
+            else if (quelle == "Service Control Manager" && (id == 7031 || id == 7034)) text = "Ein Windows-Dienst ist abgestürzt: " + eigenschaft(0);
             else if (quelle.EndsWith("WindowsUpdateClient") && (id == 43 || id == 19)) text = "Windows Update hat im Hintergrund installiert.";
             else if (quelle.EndsWith("Windows Defender") && id == 1000) text = "Der Virenscanner hat eine Überprüfung gestartet.";
 
@@ -130,17 +130,17 @@ namespace PcDiagnose
                 t.AppendLine(a.Zeit.ToString("dd.MM. HH:mm:ss") + "  " + a.Text);
                 // Other events from the 5 minutes up to the crash, with the crash itself left out
                 // and repeated texts reduced to their latest occurrence.
-                var viel = ereignisse
+                var vorher = ereignisse
                     .Where(e => e != a && e.Zeit >= a.Zeit.AddMinutes(-5) && e.Zeit <= a.Zeit)
                     .GroupBy(e => e.Text).Select(g => g.Last()).OrderBy(e => e.Zeit).ToList();
-                foreach (var e in viel) t.AppendLine("  davor " + e.Zeit.ToString("HH:mm:ss") + ": " + e.Text);
+                foreach (var e in vorher) t.AppendLine("  davor " + e.Zeit.ToString("HH:mm:ss") + ": " + e.Text);
                 // Causes reported by the sensor readings in the 60 seconds before the crash.
                 // Causes are deduplicated by the text before the first '(' so the same cause with
                 // different numbers is listed once.
-                var ding = messungen.Where(m => m.Zeit <= a.Zeit && m.Zeit >= a.Zeit.AddSeconds(-60))
+                var ursachen = messungen.Where(m => m.Zeit <= a.Zeit && m.Zeit >= a.Zeit.AddSeconds(-60))
                                      .SelectMany(m => m.Ursachen()).GroupBy(s => s.Split('(')[0]).Select(x => x.First()).ToList();
-                foreach (var d in ding) t.AppendLine("  am PC: " + d);
-                if (viel.Count == 0 && ding.Count == 0) t.AppendLine("  Davor hat Windows nichts Passendes gemeldet.");
+                foreach (var d in ursachen) t.AppendLine("  am PC: " + d);
+                if (vorher.Count == 0 && ursachen.Count == 0) t.AppendLine("  Davor hat Windows nichts Passendes gemeldet.");
             }
             return t.ToString();
         }

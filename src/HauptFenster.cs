@@ -85,7 +85,7 @@ namespace PcDiagnose
         /// True from the install confirmation until the install result reaches the UI thread;
         /// OnFormClosing refuses to close while it is set.
         /// </summary>
-        private bool installiert;
+        private bool installationLaeuft;
         /// <summary>
         /// Folder of the last completed driver check; TreiberInstallieren reads its lists and
         /// passes it back to the script.
@@ -410,7 +410,7 @@ namespace PcDiagnose
             string ordner = NeuerOrdner("Pruefung");
             Task.Run(delegate
             {
-                string fehlerHierher = null;
+                string fehlerText = null;
                 try
                 {
                     SkriptAusfuehren("diagnose.ps1", ordner);
@@ -418,8 +418,8 @@ namespace PcDiagnose
                     // left in the same folder.
                     if (!abgebrochen) SkriptAusfuehren("auswertung.ps1", ordner);
                 }
-                catch (Exception fehler) { fehlerHierher = fehler.Message; }
-                if (fehlerHierher == null && !abgebrochen)
+                catch (Exception fehler) { fehlerText = fehler.Message; }
+                if (fehlerText == null && !abgebrochen)
                 {
                     try
                     {
@@ -428,11 +428,11 @@ namespace PcDiagnose
                         File.WriteAllText(Path.Combine(ordner, "abstuerze.txt"),
                             Auswertung.Abstuerze(new List<Messung>()), Encoding.UTF8);
                     }
-                    catch (Exception fehler) { fehlerHierher = fehler.Message; }
+                    catch (Exception fehler) { fehlerText = fehler.Message; }
                 }
                 // Errors take priority over a cancel in DiagnoseFertig, so a failure during a
                 // cancelled run still shows as an error.
-                BeginInvoke((Action)delegate { DiagnoseFertig(fehlerHierher, ordner); });
+                BeginInvoke((Action)delegate { DiagnoseFertig(fehlerText, ordner); });
             });
         }
 
@@ -508,9 +508,9 @@ namespace PcDiagnose
             // Anything but Yes leaves everything as it was; the flag and the lock come only after
             // consent.
             if (antwort != DialogResult.Yes) return;
-            installiert = true;
+            installationLaeuft = true;
             // No cancel button is shown here, so Abbrechen is reached only through closing the
-            // window, which installiert blocks.
+            // window, which installationLaeuft blocks.
             Sperren(true, "Treiber werden installiert, bitte warten und den PC nicht ausschalten ...");
             // Copied to a local so the worker keeps this folder even if treiberOrdner changes
             // later.
@@ -523,13 +523,13 @@ namespace PcDiagnose
                     // installation.txt, otherwise the read below throws and the error path runs.
                     SkriptAusfuehren("treiber.ps1", ordner, " -Installieren");
                     string text = File.ReadAllText(Path.Combine(ordner, "installation.txt"), Encoding.UTF8);
-                    // installiert is cleared on the UI thread together with the result, so the
+                    // installationLaeuft is cleared on the UI thread together with the result, so the
                     // window can close only once the outcome is shown.
-                    BeginInvoke((Action)delegate { installiert = false; Zeige(text); Sperren(false, "Fertig."); });
+                    BeginInvoke((Action)delegate { installationLaeuft = false; Zeige(text); Sperren(false, "Fertig."); });
                 }
                 catch (Exception fehler)
                 {
-                    BeginInvoke((Action)delegate { installiert = false; Zeige("Fehler bei der Installation: " + fehler.Message); Sperren(false, "Fertig."); });
+                    BeginInvoke((Action)delegate { installationLaeuft = false; Zeige("Fehler bei der Installation: " + fehler.Message); Sperren(false, "Fertig."); });
                 }
             });
         }
@@ -553,7 +553,7 @@ namespace PcDiagnose
         protected override void OnFormClosing(FormClosingEventArgs e)
         {
             // Während einer Treiber-Installation darf das Programm nicht geschlossen werden.
-            if (installiert) { e.Cancel = true; return; }
+            if (installationLaeuft) { e.Cancel = true; return; }
             // On a normal close, a running script is killed and a running recording stopped, so
             // neither outlives the window.
             Abbrechen();

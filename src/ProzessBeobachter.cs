@@ -76,8 +76,8 @@ namespace PcDiagnose {
                         if (!GetProcessTimes(h, out start, out ende, out kern, out nutzer)) continue;
                         // If the IO counters cannot be read, the process counts as zero bytes for
                         // this round.
-                        IoZaehler io; long io2 = GetProcessIoCounters(h, out io) ? (long)(io.Gelesen + io.Geschrieben) : 0;
-                        neu[p.Id] = new[] { kern + nutzer, io2 };
+                        IoZaehler io; long ioBytes = GetProcessIoCounters(h, out io) ? (long)(io.Gelesen + io.Geschrieben) : 0;
+                        neu[p.Id] = new[] { kern + nutzer, ioBytes };
                         long[] alt;
                         // Processes without an earlier sample (new ones, or all of them on the
                         // first call) are recorded for next time but not reported.
@@ -87,7 +87,7 @@ namespace PcDiagnose {
                         double cpu = (kern + nutzer - alt[0]) / 1e7 / dauer / Environment.ProcessorCount * 100; // 100-ns-Einheiten → Sekunden → Kerne → % der Gesamtleistung
                         // Negative byte differences are clamped to zero, for instance when a
                         // process ID now belongs to another process with lower counters.
-                        double mbs = Math.Max(0, io2 - alt[1]) / 1048576.0 / dauer;
+                        double mbs = Math.Max(0, ioBytes - alt[1]) / 1048576.0 / dauer;
                         // Semicolons and pipes are stripped from names because they separate
                         // entries and fields in the returned text. Only processes at 1 % CPU or
                         // 0.5 MB/s or more are kept.

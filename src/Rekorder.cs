@@ -98,7 +98,7 @@ namespace PcDiagnose
         void PresentMonStarten(string exe)
         {
             if (!File.Exists(exe)) return;
-            var hilfe = new ProcessStartInfo(exe,
+            var info = new ProcessStartInfo(exe,
                 "--output_stdout --stop_existing_session --session_name " + PmSitzung)
             { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true };
             // These stay -1 until a header line is seen. While spalteZeit is -1, every incoming
@@ -139,7 +139,7 @@ namespace PcDiagnose
             };
             try
             {
-                var pm = new Process { StartInfo = hilfe };
+                var pm = new Process { StartInfo = info };
                 pm.OutputDataReceived += abarbeiten;
                 pm.Start();
                 pm.BeginOutputReadLine();
@@ -212,7 +212,7 @@ namespace PcDiagnose
                             s.Hardware.HardwareType == HardwareType.Memory && s.SensorType == SensorType.Data && s.Name == "Memory Available"
                             && s.Hardware.Name.IndexOf("Virtual", StringComparison.OrdinalIgnoreCase) < 0) * 1024;
                         // Gesamtauslastung der Festplatte: der am staerksten beanspruchte Datenspeicher
-                        double stoerung = Wert(sensoren, s => s.Hardware.HardwareType == HardwareType.Storage && s.SensorType == SensorType.Load && s.Name == "Total Activity");
+                        double plattenAktivitaet = Wert(sensoren, s => s.Hardware.HardwareType == HardwareType.Storage && s.SensorType == SensorType.Load && s.Name == "Total Activity");
                         double plus12 = Wert(sensoren, s => s.SensorType == SensorType.Voltage && s.Name.StartsWith("+12V"));
 
                         // One timestamp serves both files, so their rows line up.
@@ -223,7 +223,7 @@ namespace PcDiagnose
                             jetzt.ToString("d.M.yyyy", Inv) + "," + jetzt.ToString("H:mm:ss.fff", Inv) + "," + Zahl(fps > 0 ? fps : double.NaN) + "," +
                             Zahl(cpuTemp) + "," + Zahl(cpuGesamt) + "," + Zahl(cpuKerne) + "," +
                             Zahl(gpuTemp) + "," + Zahl(gpuHotSpot) + "," + Zahl(gpuAuslastung) + "," +
-                            Zahl(ramFreiMB) + "," + Zahl(stoerung) + "," + Zahl(plus12));
+                            Zahl(ramFreiMB) + "," + Zahl(plattenAktivitaet) + "," + Zahl(plus12));
                         // Flushing every row keeps the file complete up to the last second if the
                         // program ends abruptly.
                         tabelle.Flush();

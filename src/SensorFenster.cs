@@ -387,23 +387,23 @@ namespace PcDiagnose
 
             // These two flags decide which extra hint is shown when processor temperature or
             // mainboard fans are not readable.
-            bool ccd = zeilen.Any(z => z.Gruppe.StartsWith("Prozessor") && z.Art == "Temperatur" && z.Wert > 0);
-            bool lueftern = zeilen.Any(z => z.Gruppe.StartsWith("Mainboard") && z.Art == "Lüfter" && !double.IsNaN(z.Wert));
+            bool cpuTempLesbar = zeilen.Any(z => z.Gruppe.StartsWith("Prozessor") && z.Art == "Temperatur" && z.Wert > 0);
+            bool luefterLesbar = zeilen.Any(z => z.Gruppe.StartsWith("Mainboard") && z.Art == "Lüfter" && !double.IsNaN(z.Wert));
             string info = zeilenNachSchluessel.Count + " Sensoren, jede Sekunde neu gelesen.";
             // Checked on every reading. Missing administrator rights are reported first. With
             // rights but missing values, the hint depends on whether the driver's service key
             // exists.
             bool istAdmin = new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator);
             if (!istAdmin) info += "  Ohne Administrator-Rechte fehlen viele Werte (Prozessor, Mainboard, Laufwerke).";
-            else if (!ccd || !lueftern)
+            else if (!cpuTempLesbar || !luefterLesbar)
                 info += PawnIOInstalliert()
-                    ? "  Manche Werte (" + (!ccd ? "Prozessor-Temperatur" : "Mainboard-Lüfter") + ") meldet dieser PC nicht."
+                    ? "  Manche Werte (" + (!cpuTempLesbar ? "Prozessor-Temperatur" : "Mainboard-Lüfter") + ") meldet dieser PC nicht."
                     : "  Prozessor-Temperatur, Mainboard-Spannungen und Lüfter fehlen: Treiber PawnIO fehlt. Setup erneut starten und \"Treiber PawnIO installieren\" anhaken.";
             if (protokoll != null) info += "   ● Protokoll läuft: " + Path.GetFileName(protokollDatei);
             hinweis.Text = info;
             // The hint turns yellow only when no processor temperature is read and the driver key
             // is missing.
-            hinweis.ForeColor = (ccd || PawnIOInstalliert()) ? Design.TextLeise : Design.Gelb;
+            hinweis.ForeColor = (cpuTempLesbar || PawnIOInstalliert()) ? Design.TextLeise : Design.Gelb;
 
             // Logging runs after the grid update, and only while a log file is open.
             if (protokoll != null) ProtokollZeile(zeilen);
@@ -467,9 +467,9 @@ namespace PcDiagnose
                 if (t == null) continue;                               // Gruppenkopf
                 // Matches anywhere in group, name or kind; e.g. "core" keeps every row whose name
                 // contains "Core".
-                bool er = q == "" || ((string)t[2]).Contains(q);
-                if (r.Visible != er) r.Visible = er;
-                if (er) sichtbareGruppen.Add((string)t[0]);
+                bool treffer = q == "" || ((string)t[2]).Contains(q);
+                if (r.Visible != treffer) r.Visible = treffer;
+                if (treffer) sichtbareGruppen.Add((string)t[0]);
             }
             // A header stays visible only if at least one of its sensors is, so a search leaves no
             // empty groups.
@@ -641,7 +641,7 @@ namespace PcDiagnose
             sb.AppendLine(systemText);
 
             sb.AppendLine("SENSOREN (aktuell / minimum / durchschnitt / maximum)");
-            string ausgewaehlteGruppe = null;
+            string letzteGruppe = null;
             // Sensors without a grid row are skipped. A group heading is written whenever the
             // group differs from the previous sensor's. Values come from the grid cells, so they
             // match the screen.
@@ -649,7 +649,7 @@ namespace PcDiagnose
             {
                 DataGridViewRow row;
                 if (!zeilenNachSchluessel.TryGetValue(z.Schluessel, out row)) continue;
-                if (z.Gruppe != ausgewaehlteGruppe) { ausgewaehlteGruppe = z.Gruppe; sb.AppendLine(); sb.AppendLine("== " + ausgewaehlteGruppe); }
+                if (z.Gruppe != letzteGruppe) { letzteGruppe = z.Gruppe; sb.AppendLine(); sb.AppendLine("== " + letzteGruppe); }
                 sb.AppendLine(string.Format("  {0,-34} {1,-13} {2,12} {3,12} {4,12} {5,12}",
                     z.Name, z.Art, row.Cells[2].Value, row.Cells[3].Value, row.Cells[4].Value, row.Cells[5].Value));
             }

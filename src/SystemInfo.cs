@@ -153,9 +153,9 @@ namespace PcDiagnose
                 // A manufacturer reported as "Unknown" is dropped so the line shows only the part
                 // number.
                 if (hersteller == "Unknown") hersteller = "";
-                string tausch = W(o, "PartNumber");
+                string teilenummer = W(o, "PartNumber");
                 // Teilenummern wie "...3200C16" enthalten den Takt, für den der Riegel ausgelegt ist
-                var treff = System.Text.RegularExpressions.Regex.Match(tausch, @"(\d{4})C\d{2}");
+                var treff = System.Text.RegularExpressions.Regex.Match(teilenummer, @"(\d{4})C\d{2}");
                 // The four captured digits always parse. With no match the rated speed stays 0,
                 // which suppresses both the "ausgelegt für" text and the warning.
                 long auslegung = treff.Success ? long.Parse(treff.Groups[1].Value) : 0;
@@ -163,7 +163,7 @@ namespace PcDiagnose
                 string platz = (W(o, "BankLabel") + " " + W(o, "DeviceLocator")).Trim();
                 // The slot label is built from BankLabel and DeviceLocator, trimmed, so a module
                 // without a BankLabel does not start with a space.
-                b.AppendLine("  " + platz + ":  " + GB(L(o, "Capacity")) + " " + art + "  " + (hersteller + " " + tausch).Trim());
+                b.AppendLine("  " + platz + ":  " + GB(L(o, "Capacity")) + " " + art + "  " + (hersteller + " " + teilenummer).Trim());
                 // Voltage is in millivolts: 1350 is printed as "1.35 V". A voltage of 0 leaves the
                 // voltage part out.
                 b.AppendLine("      läuft mit " + aktuell + " MT/s"
