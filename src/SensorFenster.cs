@@ -178,7 +178,7 @@ namespace PcDiagnose
                 catch (Exception ex) { text = "Die Übersicht konnte nicht erstellt werden: " + ex.Message; }
                 // Like Messen: Aufrufen drops the result while the window has no handle yet.
                 while (!IsHandleCreated && !ende.WaitOne(100)) { }
-                Aufrufen(new Action(delegate { systemText = text; Design.Anzeigen(uebersicht, text); }));
+                Aufrufen(delegate { systemText = text; Design.Anzeigen(uebersicht, text); });
             });
 
             // As a background thread it does not keep the process alive once the window is gone.
